@@ -8,6 +8,9 @@ using System;
 
 namespace ValetasCsv.Core;
 
+/// <summary>Lado de um giro ou de uma curva: esquerda (anti-horário), direita (horário) ou nenhum.</summary>
+internal enum Lado { Nenhum, Esquerda, Direita }
+
 /// <summary>Primitivas de geometria plana, em unidades do Civil (metros, radianos).</summary>
 internal readonly record struct Ponto2(double X, double Y);
 

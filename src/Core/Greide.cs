@@ -9,6 +9,18 @@ using System.Collections.Generic;
 
 namespace ValetasCsv.Core;
 
+/// <summary>O greide (profile) sob a valeta: cota e rampa por estaca, no intervalo de Inicio a Fim.</summary>
+internal interface IGreide
+{
+    string Nome { get; }
+    double Inicio { get; }
+    double Fim { get; }
+    /// <summary>Estacas onde o greide quebra (pontas das rampas e das curvas verticais).</summary>
+    IReadOnlyList<double> Quebras { get; }
+    double Cota(double estaca);
+    double Rampa(double estaca);
+}
+
 /// <summary>
 /// Refinamento das estacas ao longo do greide.
 /// </summary>

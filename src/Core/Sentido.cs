@@ -9,6 +9,9 @@
  */
 namespace ValetasCsv.Core;
 
+/// <summary>Como orientar a valeta: pelo escoamento, na ordem do desenho ou invertida.</summary>
+internal enum ModoSentido { Automatico, ComoDesenhado, Invertido }
+
 /// <summary>
 /// Última etapa antes de escrever: orienta as valetas no sentido do escoamento
 /// e, opcionalmente, divide em partes separadas onde o escoamento muda de sentido.

@@ -10,7 +10,7 @@ using System.Collections.Generic;
 namespace ValetasCsv.Core;
 
 /// <summary>Tipo de trecho do perfil de fundo da valeta.</summary>
-internal enum TipoTrecho { Reta, Arco, Espiral }
+internal enum TipoTrecho { Reta, Curva, Espiral }
 
 /// <summary>
 /// Tipo decides which nullable fields carry data, so check it before reading Raio, AnguloCentral or
@@ -29,13 +29,13 @@ internal sealed record Trecho
     /// <summary>Cota do fundo na jusante (fim do trecho), em metros.</summary>
     public double CotaJusante { get; init; }
 
-    /// <summary>Raio do arco do fundo. Preenchido só em trechos de <see cref="TipoTrecho.Arco"/>.</summary>
+    /// <summary>Raio do arco do fundo. Preenchido só em trechos de <see cref="TipoTrecho.Curva"/>.</summary>
     public double? Raio { get; init; }
 
-    /// <summary>Ângulo central do arco do fundo, em radianos. Preenchido só em trechos de <see cref="TipoTrecho.Arco"/>.</summary>
+    /// <summary>Ângulo central do arco do fundo, em radianos. Preenchido só em trechos de <see cref="TipoTrecho.Curva"/>.</summary>
     public double? AnguloCentral { get; init; }
 
-    /// <summary>Lado da curvatura do perfil de fundo. Preenchido só em trechos de <see cref="TipoTrecho.Arco"/>.</summary>
+    /// <summary>Lado da curvatura do perfil de fundo. Preenchido só em trechos de <see cref="TipoTrecho.Curva"/>.</summary>
     public Lado LadoCurva { get; init; }
 
     /// <summary>
@@ -57,7 +57,7 @@ internal sealed record Trecho
 }
 
 /// <summary>Tipo de junção entre dois trechos do perfil de fundo.</summary>
-internal enum TipoJuncao { Continua, Suave, Normal, Degrau }
+internal enum TipoJuncao { Continua, Vertice, Normal, Queda }
 
 internal sealed record Juncao
 {
@@ -73,10 +73,10 @@ internal sealed record Juncao
     /// <summary>Deflexão entre o trecho de montante e o de jusante, em radianos.</summary>
     public double Deflexao { get; init; }
 
-    /// <summary>Lado da dobra do perfil. Preenchido só em junções de <see cref="TipoJuncao.Suave"/>.</summary>
+    /// <summary>Lado da dobra do perfil. Preenchido só em junções de <see cref="TipoJuncao.Vertice"/>.</summary>
     public Lado Lado { get; init; }
 
-    /// <summary>Degrau, em metros. Preenchido só em junções de <see cref="TipoJuncao.Degrau"/>.</summary>
+    /// <summary>Degrau, em metros. Preenchido só em junções de <see cref="TipoJuncao.Queda"/>.</summary>
     public double Desnivel { get; init; }
 }
 

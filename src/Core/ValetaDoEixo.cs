@@ -16,6 +16,16 @@ internal enum TipoPeca { Reta, Arco, Espiral }
 /// </summary>
 internal sealed record PecaEixo(TipoPeca Tipo, double Inicio, double Fim, double Raio, bool Horario);
 
+/// <summary>O eixo (alinhamento) da valeta: as peças em estacas e o ponto a um afastamento, positivo à direita.</summary>
+internal interface IEixo
+{
+    string Nome { get; }
+    double Inicio { get; }
+    double Fim { get; }
+    IReadOnlyList<PecaEixo> Pecas { get; }
+    Ponto2 Ponto(double estaca, double afastamento);
+}
+
 // Os parâmetros que montam a valeta ao longo do eixo.
 internal sealed record ParametrosEixo
 {
