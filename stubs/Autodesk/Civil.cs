@@ -158,10 +158,12 @@ namespace Autodesk.Civil.DatabaseServices
                 return Math.Sqrt((x - easting) * (x - easting) + (y - northing) * (y - northing));
             }
             // The nearest metre, then a golden-section search a metre either side of it.
-            double melhor = StartingStation;
-            for (double s = StartingStation; s <= EndingStation; s += 1)
-                if (Distancia(s) < Distancia(melhor)) melhor = s;
-            if (Distancia(EndingStation) < Distancia(melhor)) melhor = EndingStation;
+            double melhor = StartingStation, menor = double.MaxValue;
+            for (double s = StartingStation; s < EndingStation + 1; s += 1)
+            {
+                double estaca = Math.Min(s, EndingStation), distancia = Distancia(estaca);
+                if (distancia < menor) (melhor, menor) = (estaca, distancia);
+            }
             double a = Math.Max(StartingStation, melhor - 1), b = Math.Min(EndingStation, melhor + 1);
             double razao = (Math.Sqrt(5) - 1) / 2;
             for (int i = 0; i < 60; i++)

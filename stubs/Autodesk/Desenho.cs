@@ -36,7 +36,7 @@ internal static class Desenho
                     "Profile" => Perfil(db, t),
                     _ => throw new FormatException("entidade desconhecida \"" + t[1] + "\""),
                 };
-                objeto.Handle = new Handle(long.Parse(t[0], NumberStyles.HexNumber, CultureInfo.InvariantCulture));
+                objeto.Handle = new Handle(Hexadecimal(t[0]));
                 db.Objetos.Add(objeto.Handle.Value, objeto);
             }
             catch (Exception e) when (e is FormatException or IndexOutOfRangeException or ArgumentException or KeyNotFoundException)
@@ -46,6 +46,8 @@ internal static class Desenho
         }
         return db;
     }
+
+    private static long Hexadecimal(string handle) => long.Parse(handle, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
 
     private static double Numero(string texto) => double.Parse(texto, NumberStyles.Float, CultureInfo.InvariantCulture);
 
@@ -83,7 +85,7 @@ internal static class Desenho
     /// <summary>handle Profile handleDoEixo nome tipo, then PVIs as estaca:cota[:curva].</summary>
     private static Profile Perfil(Database db, string[] t)
     {
-        var eixo = (Alignment)db.Objetos[long.Parse(t[2], NumberStyles.HexNumber, CultureInfo.InvariantCulture)];
+        var eixo = (Alignment)db.Objetos[Hexadecimal(t[2])];
         var pvis = t.Skip(5).Select(x => x.Split(':')).Select(p => new ProfilePVI(Numero(p[0]), Numero(p[1]), p.Length > 2 ? Numero(p[2]) : 0)).ToList();
         var perfil = new Profile(t[3], (ProfileType)Enum.Parse(typeof(ProfileType), t[4]), pvis);
         eixo.Perfis.Add(perfil.ObjectId);
