@@ -57,7 +57,15 @@ internal sealed class AmbienteCivil
         if (clique.Status != PromptStatus.OK) return null;
         using Transaction tr = _documento.Database.TransactionManager.StartTransaction();
         double estaca = 0, afastamento = 0;
-        ((Alignment)tr.GetObject(Id(chaveDoEixo), OpenMode.ForRead)).StationOffset(clique.Value.X, clique.Value.Y, ref estaca, ref afastamento);
+        var eixo = (Alignment)tr.GetObject(Id(chaveDoEixo), OpenMode.ForRead);
+        try
+        {
+            eixo.StationOffset(clique.Value.X, clique.Value.Y, ref estaca, ref afastamento);
+        }
+        catch (Autodesk.Civil.PointNotOnEntityException)
+        {
+            throw new InvalidOperationException("O ponto clicado fica fora do eixo " + eixo.Name + ": clique ao lado dele, entre o início e o fim.");
+        }
         return new EstacaClicada(estaca, afastamento);
     }
 

@@ -32,26 +32,24 @@ internal sealed record Trecho
     /// <summary>Raio do arco do fundo. Preenchido só em trechos de <see cref="TipoTrecho.Curva"/>.</summary>
     public double? Raio { get; init; }
 
-    /// <summary>Ângulo central do arco do fundo, em radianos. Preenchido só em trechos de <see cref="TipoTrecho.Curva"/>.</summary>
+    /// <summary>Ângulo central do arco do fundo, em graus. Preenchido só em trechos de <see cref="TipoTrecho.Curva"/>.</summary>
     public double? AnguloCentral { get; init; }
 
     /// <summary>Lado da curvatura do perfil de fundo. Preenchido só em trechos de <see cref="TipoTrecho.Curva"/>.</summary>
     public Lado LadoCurva { get; init; }
 
     /// <summary>
-    /// Deflexão total da espiral, em radianos. Preenchido só em trechos de <see cref="TipoTrecho.Espiral"/>.
+    /// Deflexão total da espiral, em graus. Preenchido só em trechos de <see cref="TipoTrecho.Espiral"/>.
     /// </summary>
     public double? DeflexaoEspiral { get; init; }
 
     /// <summary>
-    /// 1/R da espiral na entrada, com o sinal do giro.
-    /// Preenchido só em trechos de <see cref="TipoTrecho.Espiral"/>.
+    /// Estaca do eixo na montante. Preenchido só nos trechos que vêm do eixo.
     /// </summary>
     public double? EixoMontante { get; init; }
 
     /// <summary>
-    /// 1/R da espiral na saída, com o sinal do giro.
-    /// Preenchido só em trechos de <see cref="TipoTrecho.Espiral"/>.
+    /// Estaca do eixo na jusante. Preenchido só nos trechos que vêm do eixo.
     /// </summary>
     public double? EixoJusante { get; init; }
 }
@@ -70,7 +68,7 @@ internal sealed record Juncao
 
     public TipoJuncao Tipo { get; init; }
 
-    /// <summary>Deflexão entre o trecho de montante e o de jusante, em radianos.</summary>
+    /// <summary>Deflexão entre o trecho de montante e o de jusante, em graus.</summary>
     public double Deflexao { get; init; }
 
     /// <summary>Lado da dobra do perfil. Preenchido só em junções de <see cref="TipoJuncao.Vertice"/>.</summary>

@@ -68,7 +68,7 @@ internal sealed class ValetasForm : Form
         // Caminho 1: o eixo, o profile, o intervalo de estacas, o afastamento e o desnível.
         _rotuloEixo = Componentes.Dica("Nenhum eixo escolhido.");
         _perfis = new ListBox { Width = 360, Height = 64, Anchor = AnchorStyles.Left };
-        _perfis.SelectedIndexChanged += (s, e) => PreencherEstacas();
+        _perfis.SelectedIndexChanged += (s, e) => { PreencherEstacas(); Atualizar(); };
         _inicio = Componentes.Caixa(120, "0+000,000");
         _fim = Componentes.Caixa(120, "0+000,000");
         _rotuloClique = Componentes.Dica("");
@@ -337,7 +337,7 @@ internal sealed class ValetasForm : Form
                 + Textos.Quantos(caminhos.Count, "arquivo gravado", "arquivos gravados") + ": "
                 + string.Join(", ", caminhos.Select(Path.GetFileName)) + ".", Tom.Sucesso);
         }
-        catch (InvalidOperationException e)
+        catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException)
         {
             Mensagem(e.Message, Tom.Erro);
         }

@@ -8,6 +8,14 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil.Settings;
 
+namespace Autodesk.Civil
+{
+    /// <summary>Thrown for a point outside the entity, such as a point beyond an alignment's ends.</summary>
+    public class PointNotOnEntityException(string message) : SystemException(message)
+    {
+    }
+}
+
 namespace Autodesk.Civil.Settings
 {
     public enum DrawingUnitType { Meters = 2, Feet = 30 }
@@ -149,7 +157,10 @@ namespace Autodesk.Civil.DatabaseServices
             northing = y - offset * Math.Cos(rumo);
         }
 
-        /// <summary>The station of the nearest point of the alignment, and the offset to it.</summary>
+        /// <summary>
+        /// The station of the nearest point of the alignment, and the offset to it; a point before the
+        /// start or past the end of the alignment is not on it.
+        /// </summary>
         public void StationOffset(double easting, double northing, ref double station, ref double offset)
         {
             double Distancia(double s)
@@ -173,6 +184,9 @@ namespace Autodesk.Civil.DatabaseServices
             }
             station = (a + b) / 2;
             (double px, double py, double rumo) = Pose(station);
+            double adiante = (easting - px) * Math.Cos(rumo) + (northing - py) * Math.Sin(rumo);
+            if ((station - StartingStation < 1e-6 && adiante < -1e-6) || (EndingStation - station < 1e-6 && adiante > 1e-6))
+                throw new PointNotOnEntityException("PointNotOnEntity");
             offset = (easting - px) * Math.Sin(rumo) - (northing - py) * Math.Cos(rumo);
         }
 

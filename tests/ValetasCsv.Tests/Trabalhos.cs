@@ -59,7 +59,7 @@ public class Trabalhos
     {
         var ambiente = Desenho.Abrir();
         using var janela = new Control();
-        Desenho.Responder("21", "20", "1050,4997");
+        Desenho.Responder("21", "20", "1050,4997", "900,5000", "20");
         Assert.Equal("Selecione um eixo (alinhamento) do Civil 3D.",
             Assert.Throws<InvalidOperationException>(() => ambiente.EscolherEixo(janela)).Message);
         EixoEscolhido eixo = ambiente.EscolherEixo(janela)!;
@@ -81,6 +81,16 @@ public class Trabalhos
             () => ambiente.MontarDoEixo("Valeta 01", eixo, projeto, 400, 300, 3, -0.5)).Message);
         Assert.StartsWith("O afastamento é maior que o raio", Assert.Throws<InvalidOperationException>(
             () => ambiente.MontarDoEixo("Valeta 01", eixo, projeto, 50, 300, 151, 0)).Message);
+        Assert.StartsWith("O ponto clicado fica fora do eixo Eixo_1", Assert.Throws<InvalidOperationException>(
+            () => ambiente.ClicarEstaca(janela, eixo.Chave)).Message);
+
+        // Na janela, trocar o profile refaz a prévia, mesmo com as estacas iguais nos dois.
+        using var form = new ValetasForm(ambiente);
+        form.Show();
+        IEnumerable<Control> Controles(Control c) => c.Controls.Cast<Control>().SelectMany(f => Controles(f).Prepend(f));
+        Controles(form).OfType<Button>().Single(b => b.Text == "Escolher eixo...").PerformClick();
+        Controles(form).OfType<ListBox>().First().SelectedIndex = 1;
+        Assert.Contains(Controles(form).OfType<Label>(), l => l.Text.Contains("Origem: Eixo Eixo_1, profile Terreno_1."));
     }
 
     [Fact]
