@@ -28,31 +28,29 @@ namespace ValetasCsv.Core
         public static Previa DaPolilinha(
             string nome,
             string origem,
-            System.Collections.Generic.IReadOnlyList<Ponto3> pontos,
-            System.Collections.Generic.IReadOnlyList<ArcoCandidato> achados,
-            System.Collections.Generic.IReadOnlyCollection<int> convertidos,
+            IReadOnlyList<Ponto3> pontos,
+            IReadOnlyList<ArcoCandidato> achados,
+            IReadOnlyCollection<int> convertidos,
             ModoSentido modo,
             bool dividir,
-            System.Collections.Generic.IReadOnlyCollection<string> nomesNaLista)
+            IReadOnlyCollection<string> nomesNaLista)
         {
             // A null candidate list means no arcs at all; a null selection means every candidate
             // is refused and reported in the warning.
-            var vertices = achados ?? new ArcoCandidato[0];
+            var candidatos = achados ?? new ArcoCandidato[0];
             var marcados = convertidos ?? new int[0];
             // Selection is by position in achados, not by vertex index: convertidos holding 0 and
             // 2 keeps the first and third candidates as curves.
-            var instalados = System.Linq.Enumerable.ToList(
-                System.Linq.Enumerable.Where(vertices, (a, i) => System.Linq.Enumerable.Contains(marcados, i)));
-            var deOrelha = System.Linq.Enumerable.ToList(
-                System.Linq.Enumerable.Where(vertices, (a, i) => !System.Linq.Enumerable.Contains(marcados, i)));
+            var aceitos = candidatos.Where((a, i) => marcados.Contains(i)).ToList();
+            var recusados = candidatos.Where((a, i) => !marcados.Contains(i)).ToList();
             Valeta feito;
             try
             {
                 // Only the accepted arcs reach Montar, so the chords of refused arcs stay straight
                 // pieces joined by vertex junctions.
-                feito = ValetaDaPolilinha.Montar(NomeDaPrevia(nome), pontos, instalados);
+                feito = ValetaDaPolilinha.Montar(NomeDaPrevia(nome), pontos, aceitos);
             }
-            catch (System.InvalidOperationException e)
+            catch (InvalidOperationException e)
             {
                 // Montar throws this for fewer than two distinct vertices or no plan length; the
                 // preview then has no parts, so it cannot be added. Other exception types
@@ -60,13 +58,12 @@ namespace ValetasCsv.Core
                 return new Previa { Problema = e.Message };
             }
             // Null when nothing was refused, which leaves Avisos as Montar built them.
-            var recusados = ValetaDaPolilinha.AvisoDeArcosRecusados(deOrelha);
+            var aviso = ValetaDaPolilinha.AvisoDeArcosRecusados(recusados);
             // A origem da leitura, quando chega, substitui a que Montar deu.
             var bruta = feito with
             {
                 Origem = string.IsNullOrWhiteSpace(origem) ? feito.Origem : origem,
-                Avisos = recusados == null ? feito.Avisos : System.Linq.Enumerable.ToList(
-                    System.Linq.Enumerable.Concat(feito.Avisos, new[] { recusados })),
+                Avisos = aviso == null ? feito.Avisos : feito.Avisos.Concat(new[] { aviso }).ToList(),
             };
             // The raw name goes on so the export check judges what was typed, not the trimmed
             // form.
@@ -82,9 +79,9 @@ namespace ValetasCsv.Core
             string nome,
             ModoSentido modo,
             bool dividir,
-            System.Collections.Generic.IReadOnlyCollection<string> nomesNaLista)
+            IReadOnlyCollection<string> nomesNaLista)
         {
-            if (bruta == null) throw new System.ArgumentNullException(nameof(bruta));
+            if (bruta == null) throw new ArgumentNullException(nameof(bruta));
             // Only the name is replaced; the axis ditch's segments, origin and warnings pass
             // through unchanged.
             return Orientar(bruta with { Nome = NomeDaPrevia(nome) }, nome, modo, dividir, nomesNaLista);
@@ -99,19 +96,17 @@ namespace ValetasCsv.Core
             string nome,
             ModoSentido modo,
             bool dividir,
-            System.Collections.Generic.IReadOnlyCollection<string> nomesNaLista)
+            IReadOnlyCollection<string> nomesNaLista)
         {
             var usados = nomesNaLista ?? new string[0];
             // Fora do modo Automático não há mudança de sentido a avisar nem a fatiar.
-            var mudancas = modo != ModoSentido.Automatico ? (System.Collections.Generic.IReadOnlyList<int>)new int[0] : Sentido.Mudancas(bruta);
+            var mudancas = modo != ModoSentido.Automatico ? new int[0] : Sentido.Mudancas(bruta);
             // Naming runs on the output of Aplicar, using the trimmed base name and the names
             // already in the list.
             var partes = Sentido.Nomear(Sentido.Aplicar(bruta, modo, dividir), bruta.Nome, usados);
             // Os problemas que a exportação recusaria: o nome escolhido e cada uma das partes.
             var problema = Exportacao.ProblemaNoNome(nome, usados)
-                ?? System.Linq.Enumerable.FirstOrDefault(
-                    System.Linq.Enumerable.Select(partes, Exportacao.ProblemaNaValeta),
-                    p => p != null);
+                ?? partes.Select(Exportacao.ProblemaNaValeta).FirstOrDefault(p => p != null);
             return new Previa
             {
                 Partes = partes,
