@@ -44,17 +44,17 @@ namespace ValetasCsv.Core
         /// </summary>
         public const decimal TolCotaModulo04 = 0.010m;
 
-        private const double GrauEmRad = System.Math.PI / 180.0;
+        private const double GrauEmRad = Math.PI / 180.0;
 
         /// <summary>
         /// Retira vértices em cima do anterior (mesma posição em planta e na cota).
         /// </summary>
-        public static System.Collections.Generic.IReadOnlyList<Ponto3> Limpar(
-            System.Collections.Generic.IReadOnlyList<Ponto3> pontos)
+        public static IReadOnlyList<Ponto3> Limpar(
+            IReadOnlyList<Ponto3> pontos)
         {
             // Each point is compared with the last kept point, not the previous input, so a run of
             // coincident points collapses to its first one.
-            var limpos = new System.Collections.Generic.List<Ponto3>();
+            var limpos = new List<Ponto3>();
             foreach (var p in pontos)
             {
                 if (limpos.Count > 0)
@@ -63,7 +63,7 @@ namespace ValetasCsv.Core
                     // Plan and Z must both match; a vertical step keeps its two vertices and later
                     // becomes a step piece.
                     if (Geometria.Distancia(ultimo.Plano, p.Plano) < TolPlano
-                        && System.Math.Abs(ultimo.Z - p.Z) < TolPlano) continue;
+                        && Math.Abs(ultimo.Z - p.Z) < TolPlano) continue;
                 }
                 limpos.Add(p);
             }
@@ -74,12 +74,12 @@ namespace ValetasCsv.Core
         /// Reconhece as curvas de uma valeta que veio do desenho como polilinha de arestas retas:
         /// uma sequência de vértices que bate em UMA circunferência vira UM arco candidato.
         /// </summary>
-        public static System.Collections.Generic.IReadOnlyList<ArcoCandidato> ProcurarArcos(
-            System.Collections.Generic.IReadOnlyList<Ponto3> pontos)
+        public static IReadOnlyList<ArcoCandidato> ProcurarArcos(
+            IReadOnlyList<Ponto3> pontos)
         {
             // All indices below, and those stored in the candidates, refer to this cleaned list.
             var pts = Limpar(pontos);
-            var achados = new System.Collections.Generic.List<ArcoCandidato>();
+            var achados = new List<ArcoCandidato>();
             int ultimo = pts.Count - 1;
             // i = primeira aresta do arco candidato (corda pts[i] -> pts[i+1])
             int i = 0;
@@ -112,7 +112,7 @@ namespace ValetasCsv.Core
         /// <summary>Vértices de i a j: null se não formarem um arco (deflexão fora da faixa ou
         /// trocando de lado, raio grande demais, vértice fora do círculo, deflexões que não casam
         /// com as cordas ou volta quase completa).</summary>
-        private static ArcoCandidato Arco(System.Collections.Generic.IReadOnlyList<Ponto3> p, int i, int j)
+        private static ArcoCandidato Arco(IReadOnlyList<Ponto3> p, int i, int j)
         {
             // A zero-length chord is a step and breaks any arc through it.
             for (int k = i; k < j; k++)
@@ -125,15 +125,15 @@ namespace ValetasCsv.Core
                 double giro = Geometria.Giro(
                     Geometria.Direcao(p[k - 1].Plano, p[k].Plano),
                     Geometria.Direcao(p[k].Plano, p[k + 1].Plano));
-                double graus = System.Math.Abs(giro) / GrauEmRad;
+                double graus = Math.Abs(giro) / GrauEmRad;
                 // A 20° turn at any interior vertex rejects the whole window.
                 if (graus < ArcoDeflexaoMin || graus > ArcoDeflexaoMax) return null;
-                int sinal = System.Math.Sign(giro);
+                int sinal = Math.Sign(giro);
                 // giro is never zero here after the range check, so the sign always picks a side;
                 // a positive sign becomes Esquerda on return.
                 if (lado != 0 && sinal != lado) return null; // muda de lado no meio do arco
                 lado = sinal;
-                defl[k] = System.Math.Abs(giro);
+                defl[k] = Math.Abs(giro);
             }
 
             // O círculo pelo primeiro, pelo do meio e pelo último vértice.
@@ -145,7 +145,7 @@ namespace ValetasCsv.Core
             // Example: R = 200 gives a tolerance of 0.005 + 0.002 = 0.007, which every vertex's
             // distance to the centre must meet.
             for (int k = i; k <= j; k++)
-                if (System.Math.Abs(Geometria.Distancia(centro, p[k].Plano) - raio) > tolRaio) return null;
+                if (Math.Abs(Geometria.Distancia(centro, p[k].Plano) - raio) > tolRaio) return null;
 
             // Sized j and indexed by absolute chord number, like defl.
             var angulos = new double[j];
@@ -160,7 +160,7 @@ namespace ValetasCsv.Core
                 // central angle: chords of 10 on R = 100 subtend about 0.1000 rad each, so the
                 // expected turn is 0.1000 rad, about 5.73°.
                 double esperado = 0.5 * (angulos[k - 1] + angulos[k]);
-                if (System.Math.Abs(defl[k] - esperado) > 0.0008726646259971648 + 0.25 * esperado) return null;
+                if (Math.Abs(defl[k] - esperado) > 0.0008726646259971648 + 0.25 * esperado) return null;
             }
 
             double total = 0.0;
@@ -185,7 +185,7 @@ namespace ValetasCsv.Core
         /// the NaN Asin would return.
         /// </summary>
         private static double AnguloDaCorda(double corda, double raio) =>
-            2.0 * System.Math.Asin(System.Math.Min(1.0, corda / (2.0 * raio)));
+            2.0 * Math.Asin(Math.Min(1.0, corda / (2.0 * raio)));
 
         /// <summary>
         /// Monta a valeta: separa a polilinha em peças (retas, arcos aceitos e degraus), funde
@@ -193,21 +193,21 @@ namespace ValetasCsv.Core
         /// </summary>
         public static Valeta Montar(
             string nome,
-            System.Collections.Generic.IReadOnlyList<Ponto3> pontos,
-            System.Collections.Generic.IReadOnlyList<ArcoCandidato> arcosAceitos)
+            IReadOnlyList<Ponto3> pontos,
+            IReadOnlyList<ArcoCandidato> arcosAceitos)
         {
             // Null points act as an empty list and end in the exception below.
             var limpos = Limpar(pontos ?? new Ponto3[0]);
             if (limpos.Count < 2)
-                throw new System.InvalidOperationException("A polilinha precisa de pelo menos dois vértices em posições diferentes.");
+                throw new InvalidOperationException("A polilinha precisa de pelo menos dois vértices em posições diferentes.");
 
             // Merging before the walk turns a multi-chord arc into one curve segment and a run of
             // aligned chords into one straight.
             var pecas = Fundir(Pecas(limpos, arcosAceitos ?? new ArcoCandidato[0]));
 
-            var avisos = new System.Collections.Generic.List<string>();
-            var trechos = new System.Collections.Generic.List<Trecho>();
-            var juncoes = new System.Collections.Generic.List<Juncao>();
+            var avisos = new List<string>();
+            var trechos = new List<Trecho>();
+            var juncoes = new List<Juncao>();
             Peca anterior = null;
             // Height summed over consecutive steps since the last segment, positive going down:
             // steps of 0.3 and 0.2 downward give 0.5.
@@ -226,7 +226,7 @@ namespace ValetasCsv.Core
                     // Steps before the first segment have no junction to go into, so they are only
                     // reported.
                     if (temDegrau) avisos.Add("Degrau de "
-                        + StationUtil.FormatNumber(System.Math.Abs(altura), 3)
+                        + StationUtil.FormatNumber(Math.Abs(altura), 3)
                         + " m no início da polilinha ignorado (a valeta começa depois dele).");
                 }
                 else
@@ -243,10 +243,10 @@ namespace ValetasCsv.Core
             }
             // Reached when every piece is a step.
             if (trechos.Count == 0)
-                throw new System.InvalidOperationException("A polilinha não tem nenhum trecho com comprimento em planta.");
+                throw new InvalidOperationException("A polilinha não tem nenhum trecho com comprimento em planta.");
             // Steps after the last segment have no following junction and are only reported.
             if (temDegrau) avisos.Add("Degrau de "
-                + StationUtil.FormatNumber(System.Math.Abs(altura), 3)
+                + StationUtil.FormatNumber(Math.Abs(altura), 3)
                 + " m no fim da polilinha ignorado (é a saída da valeta).");
 
             // Stations start at zero and the origin label is fixed; DaPolilinha may replace it.
@@ -265,9 +265,9 @@ namespace ValetasCsv.Core
         /// Uma peça por corda: degrau quando não anda em planta, arco quando a corda pertence a
         /// um arco aceito, reta nos demais casos.
         /// </summary>
-        private static System.Collections.Generic.List<Peca> Pecas(System.Collections.Generic.IReadOnlyList<Ponto3> p, System.Collections.Generic.IReadOnlyList<ArcoCandidato> arcos)
+        private static List<Peca> Pecas(IReadOnlyList<Ponto3> p, IReadOnlyList<ArcoCandidato> arcos)
         {
-            var pecas = new System.Collections.Generic.List<Peca>();
+            var pecas = new List<Peca>();
             // Piece i is chord i of the cleaned list, the numbering IndiceDoArco checks against
             // Inicio and Fim.
             for (int i = 0; i < p.Count - 1; i++)
@@ -310,7 +310,7 @@ namespace ValetasCsv.Core
         }
 
         /// <summary>Em que arco a corda está, ou -1.</summary>
-        private static int IndiceDoArco(System.Collections.Generic.IReadOnlyList<ArcoCandidato> arcos, int corda)
+        private static int IndiceDoArco(IReadOnlyList<ArcoCandidato> arcos, int corda)
         {
             // Inicio ≤ corda < Fim, so the shared end vertex of two arcs puts each chord in one
             // arc only; the first match wins.
@@ -323,9 +323,9 @@ namespace ValetasCsv.Core
         /// Junta as peças vizinhas que podem virar uma só (mesmo arco ou retas alinhadas, com a
         /// mesma rampa).
         /// </summary>
-        private static System.Collections.Generic.List<Peca> Fundir(System.Collections.Generic.List<Peca> pecas)
+        private static List<Peca> Fundir(List<Peca> pecas)
         {
-            var fundidas = new System.Collections.Generic.List<Peca>();
+            var fundidas = new List<Peca>();
             foreach (var peca in pecas)
             {
                 // The merged last piece is the one compared, so its slope and start direction
@@ -363,23 +363,23 @@ namespace ValetasCsv.Core
             if (u.Degrau || v.Degrau || u.Arco != v.Arco) return false;
             // Example: 0.01 rise over 10 is 0.001 against 0.0015 next, a difference of 0.0005, so
             // the pieces stay separate.
-            if (System.Math.Abs(u.Rampa - v.Rampa) > TolRampa) return false;
+            if (Math.Abs(u.Rampa - v.Rampa) > TolRampa) return false;
             // Chords of the same arc with the same slope merge without a direction check.
             if (u.Arco >= 0) return true;
             // The second test measures against the start of the whole merged run, so many small
             // turns cannot add up into one straight that bends more than 0.5°.
-            return System.Math.Abs(Geometria.Giro(u.DirFim, v.DirIni)) / GrauEmRad <= TolDeflexaoGraus
-                && System.Math.Abs(Geometria.Giro(u.DirIni, v.DirFim)) / GrauEmRad <= TolDeflexaoGraus;
+            return Math.Abs(Geometria.Giro(u.DirFim, v.DirIni)) / GrauEmRad <= TolDeflexaoGraus
+                && Math.Abs(Geometria.Giro(u.DirIni, v.DirFim)) / GrauEmRad <= TolDeflexaoGraus;
         }
 
         /// <summary>
         /// O aviso dos arcos reconhecidos que não foram convertidos em curva; null quando não há.
         /// </summary>
-        public static string AvisoDeArcosRecusados(System.Collections.Generic.IReadOnlyList<ArcoCandidato> recusados)
+        public static string AvisoDeArcosRecusados(IReadOnlyList<ArcoCandidato> recusados)
         {
             if (recusados == null || recusados.Count == 0) return null;
             // Each refused arc is listed with radius and angle to one decimal and its side.
-            var lados = string.Join("; ", System.Linq.Enumerable.Select(recusados, a =>
+            var lados = string.Join("; ", recusados.Select(a =>
                 "R = " + StationUtil.FormatNumber(a.Raio, 1) + " m e "
                 + StationUtil.FormatNumber(a.AnguloGraus, 1) + "° à "
                 + (a.Lado == Lado.Esquerda ? "esquerda" : "direita")));
@@ -388,31 +388,31 @@ namespace ValetasCsv.Core
                 + "2° conta como contínua: a curva só entra no cálculo se for convertida.";
         }
 
-        private static Juncao JuncaoEntre(Peca anterior, Peca proxima, bool temDegrau, System.Collections.Generic.List<string> avisos)
+        private static Juncao JuncaoEntre(Peca anterior, Peca proxima, bool temDegrau, List<string> avisos)
         {
             // For arcs these are tangent directions, so a smooth arc-to-straight join gives almost
             // no turn.
             double giro = Geometria.Giro(anterior.DirFim, proxima.DirIni);
-            double graus = System.Math.Abs(giro) / GrauEmRad;
+            double graus = Math.Abs(giro) / GrauEmRad;
             if (temDegrau)
             {
                 // Positive when the next segment starts lower; unrounded, unlike the test below.
                 double altura = anterior.B.Z - proxima.A.Z;
                 // Cotas are rounded to three decimals before comparing: 10.000 against 9.980 gives
                 // 0.020 and a drop, 10.000 against 9.995 gives 0.005 and no drop.
-                if (System.Math.Abs(StationUtil.Arredondar(anterior.B.Z, 3) - StationUtil.Arredondar(proxima.A.Z, 3)) > TolCotaModulo04)
+                if (Math.Abs(StationUtil.Arredondar(anterior.B.Z, 3) - StationUtil.Arredondar(proxima.A.Z, 3)) > TolCotaModulo04)
                 {
                     // Queda acima da tolerância: a junção vira queda, e a deflexão nela se perde.
                     if (graus > TolDeflexaoGraus)
                         avisos.Add("Deflexão de " + StationUtil.FormatNumber(graus, 1) + "° no degrau de "
-                            + StationUtil.FormatNumber(System.Math.Abs(altura), 3) + " m: o Módulo 04 recebe só a queda nessa junção.");
+                            + StationUtil.FormatNumber(Math.Abs(altura), 3) + " m: o Módulo 04 recebe só a queda nessa junção.");
                     // A drop junction carries only the height; any deflection there is lost, hence
                     // the warning above.
                     return new Juncao { Tipo = TipoJuncao.Queda, Desnivel = altura };
                 }
                 // Within tolerance, only a warning is added and control falls through, so the
                 // junction may still become a vertex.
-                avisos.Add("Degrau de " + StationUtil.FormatNumber(System.Math.Abs(altura), 4)
+                avisos.Add("Degrau de " + StationUtil.FormatNumber(Math.Abs(altura), 4)
                     + " m, dentro da tolerância de cota do Módulo 04 (0,010 m)"
                     + ": vai como junção contínua, sem queda (o Módulo 04 recusa queda que não passa da tolerância).");
             }
