@@ -160,7 +160,7 @@ namespace ValetasCsv.Core
                 // central angle: chords of 10 on R = 100 subtend about 0.1000 rad each, so the
                 // expected turn is 0.1000 rad, about 5.73°.
                 double esperado = 0.5 * (angulos[k - 1] + angulos[k]);
-                if (Math.Abs(defl[k] - esperado) > 0.0008726646259971648 + 0.25 * esperado) return null;
+                if (Math.Abs(defl[k] - esperado) > 0.05 * GrauEmRad + 0.25 * esperado) return null;
             }
 
             double total = 0.0;
@@ -379,12 +379,12 @@ namespace ValetasCsv.Core
         {
             if (recusados == null || recusados.Count == 0) return null;
             // Each refused arc is listed with radius and angle to one decimal and its side.
-            var lados = string.Join("; ", recusados.Select(a =>
+            var arcos = string.Join("; ", recusados.Select(a =>
                 "R = " + StationUtil.FormatNumber(a.Raio, 1) + " m e "
                 + StationUtil.FormatNumber(a.AnguloGraus, 1) + "° à "
                 + (a.Lado == Lado.Esquerda ? "esquerda" : "direita")));
             return recusados.Count + " arco(s) de vértices foram como vértice seco, sem converter em"
-                + " curva (" + lados + "). No Módulo 04, deflexão de até "
+                + " curva (" + arcos + "). No Módulo 04, deflexão de até "
                 + "2° conta como contínua: a curva só entra no cálculo se for convertida.";
         }
 
@@ -453,7 +453,7 @@ namespace ValetasCsv.Core
             public Ponto3 A, B;
             public bool Degrau;
             public double Comprimento;
-            /// <summary>Rumo no começo da pe&#231;a (e onde ela acaba).</summary>
+            /// <summary>Rumo no começo da peça (e onde ela acaba).</summary>
             public double DirIni, DirFim;
             /// <summary>
             /// Only read for non-step pieces: PodeFundir returns before this for steps, whose
