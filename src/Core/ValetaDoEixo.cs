@@ -180,7 +180,7 @@ internal static class ValetaDoEixo
                 Tipo = TipoTrecho.Curva,
                 Comprimento = r * phi,
                 Raio = r,
-                AnguloCentral = phi / (Math.PI / 180),
+                AnguloCentral = phi / Geometria.Grau,
                 LadoCurva = peca.Horario ? Lado.Direita : Lado.Esquerda
             };
         }
@@ -223,7 +223,7 @@ internal static class ValetaDoEixo
         double entrando = DirecaoDepois(eixo, s0 + d, afastamento);
         double saindo = DirecaoAntes(eixo, s1 - d, afastamento);
         // Only the size of the turn is kept, in degrees; its side is lost.
-        return Math.Abs(Geometria.Giro(entrando, saindo)) / (Math.PI / 180);
+        return Math.Abs(Geometria.Giro(entrando, saindo)) / Geometria.Grau;
     }
 
     private static Juncao JuncaoEm(IEixo eixo, double estaca, double afastamento)
@@ -231,7 +231,7 @@ internal static class ValetaDoEixo
         double antes = DirecaoAntes(eixo, estaca, afastamento);
         double depois = DirecaoDepois(eixo, estaca, afastamento);
         double giroRad = Geometria.Giro(antes, depois);
-        double giroGraus = Math.Abs(giroRad) / (Math.PI / 180);
+        double giroGraus = Math.Abs(giroRad) / Geometria.Grau;
         if (giroGraus <= TolDeflexaoGraus) return Juncao.Continua;
         // The deflection is stored as a positive angle, with the side taken from the sign of the
         // signed turn.
