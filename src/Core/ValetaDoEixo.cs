@@ -242,19 +242,19 @@ internal static class ValetaDoEixo
     {
         // The backward chord is clamped at the alignment start, and at the start itself the
         // forward direction is used instead.
-        double trecho = Math.Max(eixo.Inicio, estaca - Eps);
-        return (estaca - trecho) < 1e-6
+        double anterior = Math.Max(eixo.Inicio, estaca - Eps);
+        return (estaca - anterior) < 1e-6
             ? DirecaoDepois(eixo, estaca, afastamento)
-            : Geometria.Direcao(eixo.Ponto(trecho, afastamento), eixo.Ponto(estaca, afastamento));
+            : Geometria.Direcao(eixo.Ponto(anterior, afastamento), eixo.Ponto(estaca, afastamento));
     }
 
     private static double DirecaoDepois(IEixo eixo, double estaca, double afastamento)
     {
         // At the alignment end the forward chord would be empty, so the chord ending at the
         // station is used; that point is not clamped.
-        double trecho = Math.Min(eixo.Fim, estaca + Eps);
-        return (trecho - estaca) < 1e-6
+        double seguinte = Math.Min(eixo.Fim, estaca + Eps);
+        return (seguinte - estaca) < 1e-6
             ? Geometria.Direcao(eixo.Ponto(estaca - Eps, afastamento), eixo.Ponto(estaca, afastamento))
-            : Geometria.Direcao(eixo.Ponto(estaca, afastamento), eixo.Ponto(trecho, afastamento));
+            : Geometria.Direcao(eixo.Ponto(estaca, afastamento), eixo.Ponto(seguinte, afastamento));
     }
 }
