@@ -74,20 +74,20 @@ internal static class CsvModulo04
         var t = v.Trechos[k];
         // With ValetaDoEixo, Juncoes[k] is the junction at the downstream end of Trechos[k], and
         // there is one junction fewer than segments, so the last row gets empty node fields.
-        var o = k < v.Juncoes.Count ? v.Juncoes[k] : null;
+        var juncao = k < v.Juncoes.Count ? v.Juncoes[k] : null;
 
         // A Curva segment missing its radius or angle is written with empty radius, angle and
         // side, but still with the type "Curva".
         bool curva = t.Tipo == TipoTrecho.Curva && t.Raio is not null && t.AnguloCentral is not null;
-        bool vertice = o is not null && o.Tipo == TipoJuncao.Vertice;
-        bool queda = o is not null && o.Tipo == TipoJuncao.Queda;
+        bool vertice = juncao is not null && juncao.Tipo == TipoJuncao.Vertice;
+        bool queda = juncao is not null && juncao.Tipo == TipoJuncao.Queda;
 
         decimal cotaIni = StationUtil.Arredondar(t.CotaMontante, 3);
         decimal cotaFim = StationUtil.Arredondar(t.CotaJusante, 3);
 
         // A curve reports its own turn side even when it ends at a dry vertex; only a straight or
         // spiral segment takes the side of the vertex.
-        string lado = curva ? Texto(t.LadoCurva) : vertice ? Texto(o!.Lado) : "";
+        string lado = curva ? Texto(t.LadoCurva) : vertice ? Texto(juncao!.Lado) : "";
 
         string[] campos =
         {
@@ -102,7 +102,7 @@ internal static class CsvModulo04
             curva ? StationUtil.FormatNumber(t.AnguloCentral!.Value, 4) : "",
             lado,
             vertice ? "VERTICE_SECO" : queda ? "QUEDA" : "",
-            vertice ? StationUtil.FormatNumber(o!.Deflexao, 4) : "",
+            vertice ? StationUtil.FormatNumber(juncao!.Deflexao, 4) : "",
             NomeDoTipo(t),
             StationUtil.FormatDecimal((cotaIni - cotaFim) / comprimento * 100m, 4),
             t.EixoMontante is not null ? StationUtil.FormatNumber(t.EixoMontante.Value, 3) : "",
