@@ -30,10 +30,10 @@ internal sealed class EixoCivil : IEixo
     public Ponto2 Ponto(double estaca, double afastamento)
     {
         // A estaca é limitada ao intervalo real do alinhamento.
-        double estaca2 = Math.Min(Math.Max(estaca, Inicio), Fim);
+        double limitada = Math.Min(Math.Max(estaca, Inicio), Fim);
         double x = 0, y = 0;
         // Example: a station beyond Fim yields the point at Fim with the same offset.
-        _alinhamento.PointLocation(estaca2, afastamento, ref x, ref y);
+        _alinhamento.PointLocation(limitada, afastamento, ref x, ref y);
         return new Ponto2(x, y);
     }
 
