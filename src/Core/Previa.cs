@@ -13,7 +13,7 @@ namespace ValetasCsv.Core
         /// <summary>
         /// Empty by default, so a problem-only preview has no parts and PodeAdicionar stays false.
         /// </summary>
-        public System.Collections.Generic.IReadOnlyList<Valeta> Partes { get; init; } = new Valeta[0];
+        public IReadOnlyList<Valeta> Partes { get; init; } = new Valeta[0];
         public string OndeMuda { get; init; }
         public int PartesSeDividir { get; init; } = 1;
         public string Problema { get; init; }

@@ -259,7 +259,7 @@ internal static class Componentes
     {
         // AutoSize is turned off first, so the size set below is kept.
         botao.AutoSize = false;
-        System.Drawing.Size preferido = botao.GetPreferredSize(Size.Empty);
+        Size preferido = botao.GetPreferredSize(Size.Empty);
         if (preferido.Width <= largura)
         {
             botao.Size = preferido;
@@ -268,16 +268,16 @@ internal static class Componentes
         Size texto = TextRenderer.MeasureText(botao.Text, botao.Font);
         // bordas is the space the control adds around its text, such as the check glyph. The wrap
         // width is largura minus this, never below 20.
-        int bordas = System.Math.Max(0, preferido.Width - texto.Width);
+        int bordas = Math.Max(0, preferido.Width - texto.Width);
         Size quebrado = TextRenderer.MeasureText(
             botao.Text, botao.Font,
-            new Size(System.Math.Max(20, largura - bordas), int.MaxValue),
+            new Size(Math.Max(20, largura - bordas), int.MaxValue),
             TextFormatFlags.WordBreak);
         // The height is the wrapped text height, plus the control's own vertical padding
         // (preferred minus one-line text height), plus 2, never less than the one-line height.
         // Example: preferred 120x17, text 100x15, largura 80 gives bordas 20 and a wrap width of
         // 60; wrapped text 30 high gives a height of 30 + 2 + 2 = 34 and a size of 80x34.
-        botao.Size = new Size(largura, System.Math.Max(preferido.Height, quebrado.Height + System.Math.Max(0, preferido.Height - texto.Height) + 2));
+        botao.Size = new Size(largura, Math.Max(preferido.Height, quebrado.Height + Math.Max(0, preferido.Height - texto.Height) + 2));
         // Top-left alignment keeps the glyph beside the first line instead of centred on the
         // multi-line block.
         if (botao is CheckBox marca)
