@@ -46,5 +46,5 @@ internal sealed record EixoEscolhido(
     string Equacoes,
     IReadOnlyList<PerfilDoEixo> Perfis);
 
-/// <summary>Resultado de um clique na polilinha de projeto: estaca e afastamento.</summary>
+/// <summary>Resultado de um clique no desenho, ao longo do eixo: estaca e afastamento.</summary>
 internal sealed record EstacaClicada(double Estaca, double Afastamento);
